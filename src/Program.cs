@@ -371,20 +371,16 @@ namespace LorbeTix
 			string outMfr = "";
 			procStarInfo.Arguments = "Get-WmiObject -Class Win32_ComputerSystem | Select-Object Manufacturer";
 			Process p = Process.Start(procStarInfo);
-			while (!p.HasExited)
-			{
-				outMfr = p.StandardOutput.ReadToEnd();
-				outMfr = outMfr.ToLower();
-			}
+			outMfr = p.StandardOutput.ReadToEnd();
+			outMfr = outMfr.ToLower();
+			p.WaitForExit();
 
 			string outModel = "";
 			procStarInfo.Arguments = "Get-WmiObject -Class Win32_ComputerSystem | Select-Object SystemFamily";
 			p = Process.Start(procStarInfo);
-			while (!p.HasExited)
-			{
-				outModel = p.StandardOutput.ReadToEnd();
-				outModel = outModel.ToLower();
-			}
+			outModel = p.StandardOutput.ReadToEnd();
+			outModel = outModel.ToLower();
+			p.WaitForExit();
 
 			if (outMfr.IndexOf("obsalin touch solutions") >= 0 &&
 			    (outModel.IndexOf("windows e-series 2") >= 0 || outModel.IndexOf("windows elopos") >= 0 ||
