@@ -52,32 +52,18 @@ int uname(struct utsname *u)
 	return r;
 }
 
-static mode_t mode_of(int flags, va_list ap)
-{
-	return (flags & (O_CREAT | O_TMPFILE)) ? va_arg(ap, int) : 0;
-}
-
 int open(const char *path, int flags, ...)
 {
 	REAL(open);
 	char buf[PATH_MAX];
 	va_list ap;
 	va_start(ap, flags);
-	mode_t mode = mode_of(flags, ap);
+	mode_t mode = (flags & (O_CREAT | O_TMPFILE)) ? va_arg(ap, int) : 0;
 	va_end(ap);
 	return real(win(path, buf), flags, mode);
 }
 
-int open64(const char *path, int flags, ...)
-{
-	REAL(open64);
-	char buf[PATH_MAX];
-	va_list ap;
-	va_start(ap, flags);
-	mode_t mode = mode_of(flags, ap);
-	va_end(ap);
-	return real(win(path, buf), flags, mode);
-}
+int open64(const char *path, int flags, ...) __attribute__((alias("open")));
 
 WRAP(int, stat, (const char *path, struct stat *st), (path, st))
 WRAP(int, lstat, (const char *path, struct stat *st), (path, st))
