@@ -116,6 +116,7 @@ namespace LorbeTix
 				processEapi.EnableRaisingEvents = true;
 				processEapi.Start();
 				processEapi.WaitForExit();
+				processEapi.Close();
 			}
 
 			Console.WriteLine("Install(): Create Uninstall entry in Add/Remove Programs");
@@ -169,6 +170,7 @@ namespace LorbeTix
 			tmpProc.StartInfo = proc;
 			tmpProc.Start();
 			tmpProc.WaitForExit();
+			tmpProc.Close();
 			Thread.Sleep(2000);
 
 			Console.WriteLine("stopClientApp: Release the mutex");
@@ -193,6 +195,7 @@ namespace LorbeTix
 				proc.EnableRaisingEvents = true;
 				proc.Start();
 				proc.WaitForExit();
+				proc.Close();
 			}
 
 
@@ -214,6 +217,7 @@ namespace LorbeTix
 			// Remove uninstall options
 			RegistryKey uninstallerKey = Registry.LocalMachine.OpenSubKey(m_UninstallerRegPath, true);
 			uninstallerKey.DeleteSubKey(GetAppGuid());
+			uninstallerKey.Close();
 
 
 			Console.WriteLine("Uninstall(): Delete scheduled task for running the client app...");
@@ -374,6 +378,7 @@ namespace LorbeTix
 			outMfr = p.StandardOutput.ReadToEnd();
 			outMfr = outMfr.ToLower();
 			p.WaitForExit();
+			p.Close();
 
 			string outModel = "";
 			procStarInfo.Arguments = "Get-WmiObject -Class Win32_ComputerSystem | Select-Object SystemFamily";
@@ -381,6 +386,7 @@ namespace LorbeTix
 			outModel = p.StandardOutput.ReadToEnd();
 			outModel = outModel.ToLower();
 			p.WaitForExit();
+			p.Close();
 
 			if (outMfr.IndexOf("obsalin touch solutions") >= 0 &&
 			    (outModel.IndexOf("windows e-series 2") >= 0 || outModel.IndexOf("windows elopos") >= 0 ||
