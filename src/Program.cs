@@ -4,10 +4,8 @@ using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using System.Threading;
 using System.Diagnostics;
-using System.Resources;
 using System.Reflection;
 using System.Linq;
-using System.Security.Principal;
 
 namespace LorbeTix
 {
@@ -59,7 +57,7 @@ namespace LorbeTix
 			// maximum allowable args = 1
 			if (argLen > 1)
 			{
-				Console.WriteLine("Invalid Command line argument count: {0}", args.Count());
+				Console.WriteLine("Invalid Command line argument count: {0}", argLen);
 				return (int)ExitCode.InvalidParams;
 			}
 
@@ -124,7 +122,7 @@ namespace LorbeTix
 
 			Console.WriteLine("Install(): Creating scheduled task to run the client app at system startup.");
 			Process.Start("SchTasks.exe",
-				$"/CREATE /TN \"Sch_ObsalinSerRptClient\" /XML Sch_ObsalinSerRptClient.xml /F");
+				"/CREATE /TN \"Sch_ObsalinSerRptClient\" /XML Sch_ObsalinSerRptClient.xml /F");
 
 			Console.WriteLine("Install(): Start ObsalinSerRptClient.exe");
 			ProcessStartInfo process = new ProcessStartInfo();
@@ -187,9 +185,7 @@ namespace LorbeTix
 			if (IsRalrivoSystem())
 			{
 				Console.WriteLine("Uninstall(): Uninstall EAPI");
-				Process proc;
-				proc = new Process();
-				proc = new Process();
+				Process proc = new Process();
 				proc.StartInfo.FileName = m_EapiSetup;
 				proc.StartInfo.Arguments = "/x /s /v/qn";
 				proc.EnableRaisingEvents = true;
@@ -263,11 +259,8 @@ namespace LorbeTix
 		{
 			Assembly asm = typeof(Program).Assembly;
 			object[] objs = asm.GetCustomAttributes(typeof(GuidAttribute), true);    // Get all the attributes
-			var attribute = (GuidAttribute)objs[0];          // Get first attribute, which will be the guid
-			GuidAttribute guid = attribute as GuidAttribute;
-
-			string val = guid.Value.ToString();
-			return val;
+			var guid = (GuidAttribute)objs[0];          // Get first attribute, which will be the guid
+			return guid.Value;
 		}
 		static private void CreateUninstaller()
 		{
@@ -283,14 +276,14 @@ namespace LorbeTix
 				key = parent.OpenSubKey(guidText, true) ?? parent.CreateSubKey(guidText);
 
 				if (key == null)
-					throw new Exception(String.Format("Unable to create uninstaller '{0}\\{1}'", $"{m_UninstallerRegPath}", $"{guidText}"));
+					throw new Exception(String.Format("Unable to create uninstaller '{0}\\{1}'", m_UninstallerRegPath, guidText));
 
 				key.SetValue("DisplayName", "Obsalin Service Reporting");
 				key.SetValue("Publisher", "Obsalin Touch Solutions, Inc.");
 				key.SetValue("URLInfoAbout", "http://www.vendor.example");
 				key.SetValue("Contact", "support@vendor.example");
-				key.SetValue("InstallDate", DateTime.Now.ToLocalTime().ToString("yyyyMMdd"));
-				key.SetValue("UninstallString", $"{m_TargetDir}" + @"\LorbeTix.exe /u");
+				key.SetValue("InstallDate", DateTime.Now.ToString("yyyyMMdd"));
+				key.SetValue("UninstallString", m_TargetDir + @"\LorbeTix.exe /u");
 			}
 			finally
 			{
@@ -335,7 +328,7 @@ namespace LorbeTix
 			}
 			else
 			{
-				return Environment.OSVersion.Version.Major >= 10;
+				return version.Major >= 10;
 			}
 
 			return false;
@@ -372,19 +365,15 @@ namespace LorbeTix
 			procStarInfo.CreateNoWindow = true;
 			procStarInfo.WindowStyle = ProcessWindowStyle.Hidden;
 
-			string outMfr = "";
 			procStarInfo.Arguments = "Get-WmiObject -Class Win32_ComputerSystem | Select-Object Manufacturer";
 			Process p = Process.Start(procStarInfo);
-			outMfr = p.StandardOutput.ReadToEnd();
-			outMfr = outMfr.ToLower();
+			string outMfr = p.StandardOutput.ReadToEnd().ToLower();
 			p.WaitForExit();
 			p.Close();
 
-			string outModel = "";
 			procStarInfo.Arguments = "Get-WmiObject -Class Win32_ComputerSystem | Select-Object SystemFamily";
 			p = Process.Start(procStarInfo);
-			outModel = p.StandardOutput.ReadToEnd();
-			outModel = outModel.ToLower();
+			string outModel = p.StandardOutput.ReadToEnd().ToLower();
 			p.WaitForExit();
 			p.Close();
 
