@@ -125,10 +125,10 @@ namespace LorbeTix
 				"/CREATE /TN \"Sch_ObsalinSerRptClient\" /XML Sch_ObsalinSerRptClient.xml /F");
 
 			Console.WriteLine("Install(): Start ObsalinSerRptClient.exe");
-			ProcessStartInfo process = new ProcessStartInfo();
-			process.FileName = m_TargetDir + @"\ObsalinSerRptClient.exe";
-			process.WorkingDirectory = m_TargetDir;
-			Process.Start(process);
+			ProcessStartInfo procStartInfo = new ProcessStartInfo();
+			procStartInfo.FileName = m_TargetDir + @"\ObsalinSerRptClient.exe";
+			procStartInfo.WorkingDirectory = m_TargetDir;
+			Process.Start(procStartInfo);
 
 			Console.WriteLine("Install(): complete");
 		}
@@ -159,16 +159,16 @@ namespace LorbeTix
 			}
 
 			Console.WriteLine("stopClientApp: Terminate the ObsalinSerRptClient.exe");
-			ProcessStartInfo proc = new ProcessStartInfo();
-			proc.WindowStyle = ProcessWindowStyle.Hidden;
-			proc.FileName = @"cmd.exe";
-			proc.Arguments = "/C TaskKill /IM ObsalinSerRptClient.exe /T /F";
-			var tmpProc = new Process();
-			tmpProc.EnableRaisingEvents = true;
-			tmpProc.StartInfo = proc;
-			tmpProc.Start();
-			tmpProc.WaitForExit();
-			tmpProc.Close();
+			ProcessStartInfo procStartInfo = new ProcessStartInfo();
+			procStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+			procStartInfo.FileName = @"cmd.exe";
+			procStartInfo.Arguments = "/C TaskKill /IM ObsalinSerRptClient.exe /T /F";
+			var proc = new Process();
+			proc.EnableRaisingEvents = true;
+			proc.StartInfo = procStartInfo;
+			proc.Start();
+			proc.WaitForExit();
+			proc.Close();
 			Thread.Sleep(2000);
 
 			Console.WriteLine("stopClientApp: Release the mutex");
@@ -356,23 +356,23 @@ namespace LorbeTix
 		/// <returns>true if the vendor SDK is to be installed</returns>
 		static private bool IsRalrivoSystem()
 		{
-			ProcessStartInfo procStarInfo = new ProcessStartInfo();
-			procStarInfo.Verb = "runas";
-			procStarInfo.LoadUserProfile = true;
-			procStarInfo.FileName = "powershell.exe";
-			procStarInfo.RedirectStandardOutput = true;
-			procStarInfo.UseShellExecute = false;
-			procStarInfo.CreateNoWindow = true;
-			procStarInfo.WindowStyle = ProcessWindowStyle.Hidden;
+			ProcessStartInfo procStartInfo = new ProcessStartInfo();
+			procStartInfo.Verb = "runas";
+			procStartInfo.LoadUserProfile = true;
+			procStartInfo.FileName = "powershell.exe";
+			procStartInfo.RedirectStandardOutput = true;
+			procStartInfo.UseShellExecute = false;
+			procStartInfo.CreateNoWindow = true;
+			procStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 
-			procStarInfo.Arguments = "Get-WmiObject -Class Win32_ComputerSystem | Select-Object Manufacturer";
-			Process p = Process.Start(procStarInfo);
+			procStartInfo.Arguments = "Get-WmiObject -Class Win32_ComputerSystem | Select-Object Manufacturer";
+			Process p = Process.Start(procStartInfo);
 			string outMfr = p.StandardOutput.ReadToEnd().ToLower();
 			p.WaitForExit();
 			p.Close();
 
-			procStarInfo.Arguments = "Get-WmiObject -Class Win32_ComputerSystem | Select-Object SystemFamily";
-			p = Process.Start(procStarInfo);
+			procStartInfo.Arguments = "Get-WmiObject -Class Win32_ComputerSystem | Select-Object SystemFamily";
+			p = Process.Start(procStartInfo);
 			string outModel = p.StandardOutput.ReadToEnd().ToLower();
 			p.WaitForExit();
 			p.Close();
